@@ -125,7 +125,7 @@ namespace Fendania.CSP_Library
                         _MessageType=Common.StrToIntDef(XMLUtils.getNodeText(MsgNode),0);
                         if(RootNode!=null)
                         {
-                            List<XmlNode> aNodes=XMLUtils.getNodeList(RootNode,NODE_ATTACHMENTS+"/"+NODE_ATTACHMENT);
+                            XmlNodeList aNodes=XMLUtils.getNodeList(RootNode,NODE_ATTACHMENTS+"/"+NODE_ATTACHMENT);
                             foreach(XmlNode Node in aNodes)
                             {
                                 CSP_Attachment Attach=new CSP_Attachment();
@@ -256,10 +256,9 @@ namespace Fendania.CSP_Library
             // one identifier.
             GUID=CSP_Common.GetNextGUID(GUID);
             _ReceiverGUID=CSP_Common.GUIDToString(GUID);
-            // The connect string is expected as name, then version, on separate lines. Split on
-            // '\r' and '\n' separately, "App\r\n1.0" yields "App", "", "1.0", so the version slot
-            // holds the empty piece and the real version is not picked up.
-            string[] s=ConnectString.Trim().Split(new [] { '\r', '\n' });
+            // The connect string is expected as name, then version, on lines ended by "\r\n", so
+            // "App\r\n1.0\r\n" yields "App" and "1.0".
+            string[] s=ConnectString.Trim().Split(new [] { "\r\n" },StringSplitOptions.None);
             if(s.Length>0) _Name=s[0]; else _Name="";
             if(s.Length>1) _Version=s[1]; else _Version="";
         }
@@ -485,7 +484,7 @@ namespace Fendania.CSP_Library
 
             switch(WParam)
             {
-                case CSP_Common.Msg_Connect:
+                case CSP_Common.CSP_SERVER_ADDCLIENT:
                     // A repeated connect from a listed client returns Present: the client still
                     // gets the Initialize reply, but ClientConnected is raised only for Created.
                     State=AddClient(ClientGUID,Text,out ClientData);
@@ -494,7 +493,7 @@ namespace Fendania.CSP_Library
                         // The master sends the full path of its own executable as the text of the
                         // Initialize message.
                         string FName=Process.GetCurrentProcess().MainModule.FileName;
-                        MessageToClient(CSP_Common.GUIDToString(ClientGUID),CSP_Common.Msg_Initialize,0,FName);
+                        MessageToClient(CSP_Common.GUIDToString(ClientGUID),CSP_Common.CSP_SERVER_FULLPATH,0,FName);
                         // only on create
                         if(State==CSP_AddClientState.Created)
                         {
@@ -505,7 +504,7 @@ namespace Fendania.CSP_Library
                         }
                     }
                     break;
-                case CSP_Common.Msg_Disconnect:
+                case CSP_Common.CSP_SERVER_REMOVECLIENT:
                     // RemoveClient returns true whenever the server is running, even if the GUID
                     // was not listed, so ClientDisconnected can fire for an unknown client.
                     if(RemoveClient(ClientGUID))
@@ -516,7 +515,7 @@ namespace Fendania.CSP_Library
                         }
                     }
                     break;
-                case CSP_Common.Msg_Init:
+                case CSP_Common.CSP_SERVER_INITMESSAGE:
                     if(OnInitMessage!=null)
                     {
                         OnInitMessage.Invoke(LParam,Text);
@@ -532,12 +531,12 @@ namespace Fendania.CSP_Library
         }
 
         /// <summary>
-        /// A Msg_Init feedback from the master marks the auxiliary listener for shutdown in
+        /// A CSP_SERVER_INITMESSAGE feedback from the master marks the auxiliary listener for shutdown in
         /// CheckAutoKill.
         /// </summary>
         private void HandleAuxFeedback(Guid GUID,uint WParam,uint LParam,string Text)
         {
-            if(WParam==CSP_Common.Msg_Init)
+            if(WParam==CSP_Common.CSP_SERVER_INITMESSAGE)
             {
                 AutoKill=true;
             }
@@ -551,6 +550,7 @@ namespace Fendania.CSP_Library
                 {
                     AuxReceiver.StopEventListener();
                 }
+                AutoKillTimer.Stop();
                 AutoKill=false;
             }
         }
@@ -624,7 +624,7 @@ namespace Fendania.CSP_Library
         }
 
         /// <summary>
-        /// Only the first call sets up a temporary receiver under a new GUID and posts Msg_Init to
+        /// Only the first call sets up a temporary receiver under a new GUID and posts CSP_SERVER_INITMESSAGE to
         /// the master; later calls send nothing while AuxReceiver is set.
         /// </summary>
         public void MessageToMaster(uint Param1,string Param2)
@@ -635,7 +635,13 @@ namespace Fendania.CSP_Library
                 CSP_Events.CSP_EventSender Sender=AuxReceiver.SenderList.GetSenderSafe(ReceiverGUID);
                 Sender.OnFeedbackMessage+=HandleAuxFeedback;
                 AuxReceiver.StartEventListener();
-                if(!Sender.PostMessage(CSP_Common.Msg_Init,Param1,Param2))
+                // The timer checks for the master's answer, after which CheckAutoKill stops the
+                // temporary listener.
+                AutoKillTimer=new DispatcherTimer();
+                AutoKillTimer.Interval=new TimeSpan(10000);
+                AutoKillTimer.Tick+=(TimerSender,e)=>CheckAutoKill();
+                AutoKillTimer.Start();
+                if(!Sender.PostMessage(CSP_Common.CSP_SERVER_INITMESSAGE,Param1,Param2))
                 {
                     RaiseError(CSP_Common.CSP_Error.QueueFull);
                 }
@@ -678,6 +684,7 @@ namespace Fendania.CSP_Library
                         Stop();
                     }
                     ClientList.Clear();
+                    if(AutoKillTimer!=null) AutoKillTimer.Stop();
                     if(AuxReceiver!=null) AuxReceiver.Dispose();
                     if(EventReceiver!=null) EventReceiver.Dispose();
                     if(Initialized)
@@ -851,9 +858,8 @@ namespace Fendania.CSP_Library
         {
             string t="";
             bool Result=ReadString(out t);
-            // Splitting on '\r' and '\n' separately means each "\r\n" written by StoreStrings
-            // yields an extra empty entry between items.
-            s=t.Split(delimiters);
+            // Split on the "\r\n" that StoreStrings puts between items, so they read back as stored.
+            s=t.Split(new [] { "\r\n" },StringSplitOptions.None);
             return Result;
         }
 

@@ -594,6 +594,15 @@ namespace Fendania.AnaSpeech
 		/// </summary>
 		public void StopSync()
 		{
+			if (IsTalking())
+			{
+				Stop();
+				DateTime _End = DateTime.Now.AddMilliseconds(STOP_SYNC_DELAY);
+				while (IsTalking() && DateTime.Now < _End)
+				{
+					DoEvents();
+				}
+			}
 		}
 
 		/// <summary>
@@ -835,9 +844,8 @@ namespace Fendania.AnaSpeech
 			{
 				if (Name != "")
 				{
-					// Only descriptions in the locale language are searched. k counts matching
-					// descriptions, so it equals the language index only when every country has
-					// exactly one description in that language.
+					// Only descriptions in the locale language are searched. LangIndex is the index
+					// of the description's country among all countries, as GetLanguageName counts.
 					_CountryNodeList = XMLUtils.getNodeList(ConfigXML.FirstChild,
 						"/VoiceMgr/languages/language/country/description[@lang=\"" + Params.LocLang + "\"]");
 					if (_CountryNodeList != null)
@@ -852,7 +860,8 @@ namespace Fendania.AnaSpeech
 								_Found = true;
 								Params.Language = XMLUtils.getNodeAttribute(_CountryNodeList[k].ParentNode.ParentNode, "id") + "-" +
 									XMLUtils.getNodeAttribute(_CountryNodeList[k].ParentNode, "id");
-								Params.LangIndex = k;
+								Params.LangIndex = ConfigXML.SelectNodes("/VoiceMgr/languages/language/country").Cast<XmlNode>()
+									.ToList().IndexOf(_CountryNodeList[k].ParentNode);
 								if (_LangInt != Params.Language)
 								{
 									if (GetNumVoices() > 0)
@@ -1217,6 +1226,28 @@ namespace Fendania.AnaSpeech
 		/// </summary>
 		public void WaitUntilTalkEnd()
 		{
+			while (IsTalking())
+			{
+				DoEvents();
+			}
+		}
+
+		/// <summary>
+		/// Pumps the calling thread's Dispatcher for 10 ms, so that the CSP client's and the progress
+		/// timers run.
+		/// </summary>
+		private void DoEvents()
+		{
+			DispatcherFrame _Frame = new DispatcherFrame();
+			DispatcherTimer _Timer = new DispatcherTimer();
+			_Timer.Interval = new TimeSpan(100000);
+			_Timer.Tick += (sender, e) =>
+			{
+				_Timer.Stop();
+				_Frame.Continue = false;
+			};
+			_Timer.Start();
+			Dispatcher.PushFrame(_Frame);
 		}
 
 		/// <summary>

@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
+using System.Text;
 using System.Xml;
 using Fendania.AnaSpeech;
 using Fendania.CSP_Library;
@@ -163,5 +165,80 @@ public class VoiceClientTests : IDisposable
 		ClientThread.Run(() => Client.Disconnect());
 		CspTests.WaitFor(() => Panel.Server.ClientList.Count == 0);
 		Assert.False(Client.Connected);
+	}
+
+	private static readonly string LongText = string.Join(" ", Enumerable.Repeat("The quick brown fox jumps over the lazy dog.", 120));
+
+	private List<int> Progress()
+	{
+		List<int> Values = new List<int>();
+		Client.OnAudioFileProgress += Values.Add;
+		return Values;
+	}
+
+	[Fact]
+	public void CreateWaveWritesAWaveFile()
+	{
+		Connect();
+		string FileName = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".wav");
+		List<int> Values = ClientThread.Run(() =>
+		{
+			List<int> Progressing = Progress();
+			Client.CreateWave(FileName, "Hello wave file");
+			return Progressing;
+		});
+		byte[] Data = File.ReadAllBytes(FileName);
+		File.Delete(FileName);
+		Assert.Equal("RIFF", Encoding.ASCII.GetString(Data, 0, 4));
+		Assert.Equal("WAVE", Encoding.ASCII.GetString(Data, 8, 4));
+		Assert.Equal(Values.OrderBy(Value => Value).Distinct(), Values);
+		Assert.Equal(100, Values.Last());
+	}
+
+	[Fact]
+	public void CreateMP3EncodesAtTheBitRateSet()
+	{
+		Connect();
+		string FileName = Path.GetTempFileName();
+		string[] Waves = Directory.GetFiles(Path.GetTempPath(), "*.wav");
+		List<int> Values = ClientThread.Run(() =>
+		{
+			List<int> Progressing = Progress();
+			Client.SetMP3BitRate(64);
+			Client.CreateMP3(FileName, LongText);
+			return Progressing;
+		});
+		byte[] Data = File.ReadAllBytes(FileName);
+		File.Delete(FileName);
+		// The first frame header: MPEG-2 layer III (espeak-ng's 22.05 kHz), bit rate index 8, 64 kbit/s.
+		Assert.Equal(0xFF, Data[0]);
+		Assert.Equal(0xF2, Data[1] & 0xFE);
+		Assert.Equal(8, Data[2] >> 4);
+		Assert.Equal(Values.OrderBy(Value => Value).Distinct(), Values);
+		Assert.Contains(Values, Value => Value > 60 && Value < 100);
+		Assert.Equal(100, Values.Last());
+		Assert.Equal(Waves, Directory.GetFiles(Path.GetTempPath(), "*.wav"));
+	}
+
+	[Fact]
+	public void AbortWhileEncodingLeavesNoFile()
+	{
+		Connect();
+		string FileName = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".mp3");
+		string[] Waves = Directory.GetFiles(Path.GetTempPath(), "*.wav");
+		ClientThread.Run(() =>
+		{
+			Client.OnAudioFileProgress += Value =>
+			{
+				if (Value > 60)
+				{
+					Client.Abort();
+				}
+			};
+			Client.CreateMP3(FileName, LongText);
+		});
+		Assert.True(Client.Aborted);
+		Assert.False(File.Exists(FileName));
+		Assert.Equal(Waves, Directory.GetFiles(Path.GetTempPath(), "*.wav"));
 	}
 }

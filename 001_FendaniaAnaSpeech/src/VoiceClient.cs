@@ -15,6 +15,8 @@ using System.Xml;
 
 using System.IO;
 
+using System.Text.RegularExpressions;
+
 namespace Fendania.AnaSpeech
 {
 	/// <summary>
@@ -67,6 +69,8 @@ namespace Fendania.AnaSpeech
 
 		private int LastProgress;
 		private int EncodingProgress;
+
+		private int MP3BitRate;
 
 		private bool ClientReady;
 
@@ -193,6 +197,8 @@ namespace Fendania.AnaSpeech
 			_Connected = false;
 
 			Automatic = false;
+
+			MP3BitRate = -1;
 
 			Client = new CSP_Client();
 			Client.ServerGUID = "{EE1BEF10-412F-11DE-8A39-0800200C9A66}";
@@ -1306,9 +1312,8 @@ namespace Fendania.AnaSpeech
 				{
 					if (File.Exists(WavFileName))
 					{
-						// The measured size is always 0 here, so the reported wav progress stays
-						// at 0 until the final 100.
-						_WavSize = 0;
+						// The wav file's size so far, against the expected size.
+						_WavSize = new FileInfo(WavFileName).Length;
 						if (_WavSize > ExpectedWavSize)
 						{
 							ExpectedWavSize = _WavSize;
@@ -1402,6 +1407,38 @@ namespace Fendania.AnaSpeech
 		/// <param name="BitRate">Bit Rate, -1 == Default (VBR)</param>
 		public void SetMP3BitRate(int BitRate)
 		{
+			MP3BitRate = BitRate;
+		}
+
+		/// <summary>
+		/// Encodes the wave file into the MP3 file with LAME, at MP3BitRate, following LAME's progress in
+		/// EncodingProgress while the Dispatcher is pumped; Abort stops the encoder.
+		/// </summary>
+		private void EncodeMP3(string WaveName, string FileName)
+		{
+			System.Diagnostics.Process _Lame = new System.Diagnostics.Process();
+			_Lame.StartInfo = new System.Diagnostics.ProcessStartInfo("lame",
+				(MP3BitRate < 0 ? "-V 2" : "-b " + MP3BitRate) + " \"" + WaveName + "\" \"" + FileName + "\"");
+			_Lame.StartInfo.UseShellExecute = false;
+			_Lame.StartInfo.RedirectStandardError = true;
+			// LAME prints its progress on standard error as "(NN%)".
+			_Lame.ErrorDataReceived += (sender, e) =>
+			{
+				foreach (Match _Match in Regex.Matches(e.Data ?? "", @"\(\s*(\d+)%\)"))
+				{
+					EncodingProgress = int.Parse(_Match.Groups[1].Value);
+				}
+			};
+			_Lame.Start();
+			_Lame.BeginErrorReadLine();
+			while (!_Lame.HasExited)
+			{
+				if (_Aborted)
+				{
+					_Lame.Kill();
+				}
+				DoEvents();
+			}
 		}
 
 		/// <summary>
@@ -1412,15 +1449,14 @@ namespace Fendania.AnaSpeech
 		/// <param name="Text">Text to speak to create the audio file.</param>
 		public void CreateMP3(string FileName, string Text)
 		{
-			string _WaveName = "";
+			string _WaveName = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString() + ".wav");
 			_Aborted = false;
 			AudioFileType = VC_AudioFileType.Mp3;
 			LastProgress = -1;
 			if (Text != "")
 			{
 				EnableCallbacks = false;
-				// The wav name passed here is empty, so the File.Exists checks that follow are
-				// false for it.
+				// The wav is made in a temporary file, deleted once it is encoded.
 				CreateWave_private(_WaveName, Text);
 				if (!_Aborted)
 				{
@@ -1429,6 +1465,7 @@ namespace Fendania.AnaSpeech
 						EncodingProgress = 0;
 						Mp3Progress(0);
 						ProgressPhase = VC_ProgressPhase.EncodeMp3;
+						EncodeMP3(_WaveName, FileName);
 						if (_Aborted)
 						{
 							if (File.Exists(FileName))

@@ -1436,6 +1436,7 @@ namespace Fendania.AnaSpeech
 				if (_Aborted)
 				{
 					_Lame.Kill();
+					_Lame.WaitForExit();
 				}
 				DoEvents();
 			}

@@ -486,12 +486,12 @@ namespace Fendania.CSP_Library
             {
                 case CSP_Common.CSP_SERVER_ADDCLIENT:
                     // A repeated connect from a listed client returns Present: the client still
-                    // gets the Initialize reply, but ClientConnected is raised only for Created.
+                    // gets the full-path reply, but ClientConnected is raised only for Created.
                     State=AddClient(ClientGUID,Text,out ClientData);
                     if(State!=CSP_AddClientState.Failed)
                     {
                         // The master sends the full path of its own executable as the text of the
-                        // Initialize message.
+                        // CSP_SERVER_FULLPATH message.
                         string FName=Process.GetCurrentProcess().MainModule.FileName;
                         MessageToClient(CSP_Common.GUIDToString(ClientGUID),CSP_Common.CSP_SERVER_FULLPATH,0,FName);
                         // only on create

@@ -82,7 +82,7 @@ namespace VoicePanelStandIn
 		{
 			string Name = XMLUtils.getChildNodeText(Request, "command");
 			bool Say = Name == VoiceCommon.VP_Cmd_Say || Name == VoiceCommon.VP_Cmd_Say_Queue;
-			XmlNode Voice = VoiceXML.GetVoiceNodeByAlias(Catalogue, XMLUtils.getChildNodeText(Request, "voice"), "", "", "", "");
+			XmlNode Voice = Say ? VoiceXML.GetVoiceNodeByAlias(Catalogue, XMLUtils.getChildNodeText(Request, "voice"), "", "", "", "") : null;
 			XmlDocument Answer = VoiceXML.getResultSkeleton();
 			if (Array.IndexOf(Commands, Name) < 0 || (Say && Voice == null))
 			{

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.IO;
 using System.Threading;
 using Fendania.CSP_Library;
 using VoicePanelStandIn;
@@ -28,12 +29,16 @@ public class CspTests
 		Sent.SenderName = "Editor";
 		Sent.MessageType = 7;
 		Sent.AddAttachment("Formula", "text", "x² + 1");
+		Sent.AddAttachment("Raw", "bin", new MemoryStream(new byte[] { 1, 2, 3, 4, 5 }));
 		CSP_ExtendedMessage Received = new CSP_ExtendedMessage();
 		Received.XML = Sent.XML;
 		Assert.Equal("Editor", Received.SenderName);
 		Assert.Equal(7, Received.MessageType);
 		Assert.Equal(Sent.GUID, Received.GUID);
 		Assert.Equal("x² + 1", Received.GetAttachment("FORMULA").StoredString);
+		byte[] Raw = new byte[5];
+		Received.GetAttachment("Raw").GetAccessor().ReadArray(0, Raw, 0, 5);
+		Assert.Equal(new byte[] { 1, 2, 3, 4, 5 }, Raw);
 	}
 
 	[Fact]

@@ -225,20 +225,31 @@ public class VoiceClientTests : IDisposable
 	{
 		Connect();
 		string FileName = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".mp3");
+		string Next = Path.GetTempFileName();
 		string[] Waves = Directory.GetFiles(Path.GetTempPath(), "*.wav");
-		ClientThread.Run(() =>
+		bool Aborting = true;
+		List<int> Values = ClientThread.Run(() =>
 		{
 			Client.OnAudioFileProgress += Value =>
 			{
-				if (Value > 60)
+				if (Aborting && Value >= 60)
 				{
 					Client.Abort();
 				}
 			};
 			Client.CreateMP3(FileName, LongText);
+			Assert.True(Client.Aborted);
+			// The stop must not end the next file made on the same client.
+			Aborting = false;
+			List<int> Progressing = Progress();
+			Client.SetMP3BitRate(128);
+			Client.CreateMP3(Next, "A second sentence, made after the abort.");
+			return Progressing;
 		});
-		Assert.True(Client.Aborted);
 		Assert.False(File.Exists(FileName));
+		Assert.Equal(100, Values.Last());
+		Assert.NotEqual(0, new FileInfo(Next).Length);
+		File.Delete(Next);
 		Assert.Equal(Waves, Directory.GetFiles(Path.GetTempPath(), "*.wav"));
 	}
 }

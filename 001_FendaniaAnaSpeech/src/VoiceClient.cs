@@ -603,8 +603,10 @@ namespace Fendania.AnaSpeech
 			if (IsTalking())
 			{
 				Stop();
+				// Stop has already set the status to 0; pumping for STOP_SYNC_DELAY ms takes in what
+				// the server sent before the stop, so it does not reach the next request.
 				DateTime _End = DateTime.Now.AddMilliseconds(STOP_SYNC_DELAY);
-				while (IsTalking() && DateTime.Now < _End)
+				while (DateTime.Now < _End)
 				{
 					DoEvents();
 				}

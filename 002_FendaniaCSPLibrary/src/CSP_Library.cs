@@ -153,6 +153,15 @@ namespace Fendania.CSP_Library
                 {
                     Attach.StoredString=BufString;
                 }
+                else
+                {
+                    // A stream's bytes are stored from offset 0; an empty one gets no memory.
+                    Attach.Size=(int)BufStream.Length;
+                    using(MemoryMappedViewAccessor Accessor=Attach.GetAccessor())
+                    {
+                        if(Accessor!=null) Accessor.WriteArray(0,BufStream.ToArray(),0,Attach.Size);
+                    }
+                }
                 Attachments.Add(Attach);
                 XmlNode RootNode=XMLUtils.getRootElement(XMLDoc);
                 XmlNode AttachmentsNode=XMLUtils.getSingleNode(RootNode,NODE_ATTACHMENTS);
@@ -160,8 +169,7 @@ namespace Fendania.CSP_Library
                 XMLUtils.addTextNode(XMLDoc,aNode,NODE_NAME,Attach.Name);
                 XMLUtils.addTextNode(XMLDoc,aNode,NODE_FORMAT,Attach.Format);
                 XMLUtils.addTextNode(XMLDoc,aNode,NODE_GUID,Attach.GUID);
-                // Size is written as it stands on the attachment; AddBuffer never sets it, so it
-                // carries the attachment's default value.
+                // Size is the stored string's or stream's size, so the receiver opens the same memory.
                 XMLUtils.addTextNode(XMLDoc,aNode,NODE_SIZE,Attach.Size.ToString());
             }
         }

@@ -96,7 +96,6 @@ namespace VoicePanelStandIn
 			if (Name == VoiceCommon.VP_Cmd_Stop)
 			{
 				StopSpeech();
-				Server.MessageToClient(Client, VoiceCommon.VP_StatusChange, VoiceCommon.VP_STATUS_STOP, "");
 			}
 			if (Say)
 			{

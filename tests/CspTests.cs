@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using Fendania.CSP_Library;
 using VoicePanelStandIn;
@@ -39,6 +40,13 @@ public class CspTests
 		byte[] Raw = new byte[5];
 		Received.GetAttachment("Raw").GetAccessor().ReadArray(0, Raw, 0, 5);
 		Assert.Equal(new byte[] { 1, 2, 3, 4, 5 }, Raw);
+
+		// A copy holds each attachment once, the last one too.
+		CSP_ExtendedMessage Copy = new CSP_ExtendedMessage();
+		Copy.Assign(Sent);
+		Assert.Equal(Sent.XML, Copy.XML);
+		Assert.Equal(2, Copy.AttachmentCount);
+		Assert.Equal("x² + 1", Copy.GetAttachment(0).StoredString);
 	}
 
 	[Fact]
@@ -96,6 +104,32 @@ public class CspTests
 	}
 
 	[Fact]
+	public void ReceiverHandsOverEveryMessageWhilePolledConcurrently()
+	{
+		// The listener thread puts messages while the poll calls Idle at the same time.
+		CSP_Events.CSP_EventReceiver Receiver = new CSP_Events.CSP_EventReceiver(Guid.NewGuid());
+		List<uint> Received = new List<uint>();
+		Receiver.SenderList.GetSenderSafe(Guid.Empty).OnFeedbackMessage += (GUID, WParam, LParam, Text) => Received.Add(WParam);
+		Thread Listener = new Thread(() =>
+		{
+			for (uint i = 1; i <= 20000; i++)
+			{
+				while (Receiver.IsPending) { }
+				Receiver.PutMessage(new CSP_Events.CSP_EventMessage { WParam = i, Feedback = true });
+			}
+		});
+		Listener.Start();
+		Stopwatch Watch = Stopwatch.StartNew();
+		while (Received.Count < 20000 && Watch.ElapsedMilliseconds < 5000)
+		{
+			Receiver.Idle();
+		}
+		Listener.Join();
+		Receiver.Dispose();
+		Assert.Equal(Enumerable.Range(1, 20000).Select(i => (uint)i), Received);
+	}
+
+	[Fact]
 	public void DiedClientsAreDropped()
 	{
 		using (DispatcherThread ServerThread = new DispatcherThread())
@@ -133,9 +167,19 @@ public class CspTests
 				Client.GUID = "";
 				Client.OnError += Errors.Add;
 				Client.Connect();
+				// Clients that never set a GUID get one each, so each is a master of its own.
+				CSP_Client[] Unset = { new CSP_Client(), new CSP_Client() };
+				foreach (CSP_Client Other in Unset)
+				{
+					Other.ServerGUID = Client.ServerGUID;
+					Other.OnError += Errors.Add;
+					Other.Connect();
+				}
+				Assert.NotEqual(Unset[0].GUID, Unset[1].GUID);
+				foreach (CSP_Client Other in Unset) Other.Dispose();
 				Client.Dispose();
 			});
-			Assert.Equal(CSP_Common.CSP_Error.ServerNotRunning, Assert.Single(Errors));
+			Assert.Equal(Enumerable.Repeat(CSP_Common.CSP_Error.ServerNotRunning, 3), Errors);
 		}
 	}
 

@@ -364,12 +364,14 @@ namespace Fendania.AnaSpeech
 			if (Environment.Is64BitProcess)
 			{
 				string _Result = string.Empty;
-				Microsoft.Win32.RegistryKey _LocalMachine = Microsoft.Win32.RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, Microsoft.Win32.RegistryView.Registry32);
-				_LocalMachine = _LocalMachine.OpenSubKey(@"SOFTWARE\Fendania\VoicePanel");
+				Microsoft.Win32.RegistryKey _BaseKey = Microsoft.Win32.RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, Microsoft.Win32.RegistryView.Registry32);
+				Microsoft.Win32.RegistryKey _LocalMachine = _BaseKey.OpenSubKey(@"SOFTWARE\Fendania\VoicePanel");
 				if (_LocalMachine != null)
 				{
 					_Result = _LocalMachine.GetValue(KeyName, "").ToString();
+					_LocalMachine.Dispose();
 				}
+				_BaseKey.Dispose();
 				return _Result;
 			}
 			else
@@ -643,8 +645,8 @@ namespace Fendania.AnaSpeech
 			Log("Received QueryInfo");
 			try
 			{
-				// Any parse failure drops the whole catalogue. OnReceivedInfo is not raised then,
-				// because the exception skips that call.
+				// Any failure drops the whole catalogue and is logged. OnReceivedInfo is not raised
+				// then, because the exception skips that call.
 				ConfigXML = XMLUtils.getXMLFromString(Info);
 				if (ConfigXML != null)
 				{
@@ -657,8 +659,9 @@ namespace Fendania.AnaSpeech
 					OnReceivedInfo();
 				}
 			}
-			catch (Exception)
+			catch (Exception e)
 			{
+				Log("QueryInfo failed: " + e.Message);
 				ConfigXML = null;
 			}
 		}

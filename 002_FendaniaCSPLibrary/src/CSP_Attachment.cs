@@ -35,6 +35,7 @@ namespace Fendania.CSP_Library
                 _GUID = value;
                 if ((_GUID != "") && (_Size > 0))
                 {
+                    if (Shared != null) Shared.Dispose();
                     Shared = new SharedMemory(_GUID, _Size);
                 }
             }
@@ -50,6 +51,7 @@ namespace Fendania.CSP_Library
                 _Size = value;
                 if ((_GUID != "") && (_Size > 0))
                 {
+                    if (Shared != null) Shared.Dispose();
                     Shared = new SharedMemory(_GUID, _Size);
                 }
             }

@@ -150,7 +150,7 @@ namespace Fendania.CSP_Library
 
 		public void Initialize()
 		{
-			if (GUID == "")
+			if (_GUID == Guid.Empty)
 			{
 				GUID = GUIDToString(System.Guid.NewGuid());
 			}

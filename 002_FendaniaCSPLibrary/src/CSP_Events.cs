@@ -276,6 +276,7 @@ namespace Fendania.CSP_Library
                 Index = IndexOf(GUID);
                 if (Index >= 0)
                 {
+                    this[Index].Dispose();
                     RemoveAt(Index);
                 }
             }
@@ -307,7 +308,7 @@ namespace Fendania.CSP_Library
 
         //************* SENDER ***********
 
-        public class CSP_EventSender
+        public class CSP_EventSender : IDisposable
         {
             public Guid SenderGUID;
             private Guid ReceiverGUID;
@@ -390,6 +391,12 @@ namespace Fendania.CSP_Library
                 }
             }
 
+            public void Dispose()
+            {
+                Queue.Dispose();
+                SharedStrings.Dispose();
+            }
+
             // **************** SENDERS LIST ***********
         }
         public class CSP_SenderList : List<CSP_EventSender>
@@ -447,7 +454,9 @@ namespace Fendania.CSP_Library
         {
             private bool disposed = false;
             private Guid GUID;
-            private bool Pending;
+            // PutMessage stores the message before raising the flag, and ClearPendingMessage resets
+            // the message before lowering it, so neither thread sees the flag before its message.
+            private volatile bool Pending;
             private CSP_EventMessage PendingMsg;
             private CancellationTokenSource cancellationTokenSource;
             private CancellationToken token;
@@ -457,8 +466,8 @@ namespace Fendania.CSP_Library
             public CSP_SenderList SenderList;
             private void ClearPendingMessage()
             {
-                Pending = false;
                 PendingMsg = new CSP_EventMessage();
+                Pending = false;
             }
             private void ReceivedMessage(CSP_EventMessage Msg)
             {
@@ -498,6 +507,7 @@ namespace Fendania.CSP_Library
                     log.Debug("PostRawMessage feedback");
                     NewSender.PostRawMessage(Msg);
                     log.Debug("Deallocate sender");
+                    NewSender.Dispose();
                     if (OnReceivedMessage != null)
                     {
                         log.Debug("Callback OnReceivedMessage exists, remove BOM");
@@ -538,8 +548,8 @@ namespace Fendania.CSP_Library
 
             public void PutMessage(CSP_EventMessage Msg)
             {
-                Pending = true;
                 PendingMsg = Msg;
+                Pending = true;
             }
 
             public CSP_Load GetLoad()
@@ -620,6 +630,8 @@ namespace Fendania.CSP_Library
                     if (disposing)
                     {
                         StopEventListener();
+                        Queue.Dispose();
+                        if (cancellationTokenSource != null) cancellationTokenSource.Dispose();
                     }
 
                     disposed = true;

@@ -176,16 +176,18 @@ namespace Fendania.CSP_Library
 
         /// <summary>
         /// Copies the source envelope by taking its XML, which already rebuilds the attachment
-        /// list, and then adds attachments with empty streams for the source attachments.
+        /// list on the source's memory; only a source attachment that it lacks is added, with an
+        /// empty stream.
         /// </summary>
         public void Assign(CSP_ExtendedMessage Source)
         {
             if(Source!=null)
             {
                 this.XML=Source.XML;
-                for(int i=0;i<Source.AttachmentCount-1;i++)
+                for(int i=0;i<Source.AttachmentCount;i++)
                 {
                     CSP_Attachment Attach=Source.GetAttachment(i);
+                    if(Attachments.Exists(a=>a.GUID==Attach.GUID)) continue;
                     MemoryStream ms=new MemoryStream();
                     AddAttachment(Attach.Name,Attach.Format,ms);
                 }
@@ -340,7 +342,7 @@ namespace Fendania.CSP_Library
         }
 
         /// <summary>
-        /// Runs once. A failure while creating the event receiver is swallowed, leaving
+        /// Runs once. A failure while creating the event receiver is logged, leaving
         /// EventReceiver null, and Start then never reaches the running state on the master.
         /// </summary>
         public void Initialize()
@@ -362,8 +364,9 @@ namespace Fendania.CSP_Library
                         Log("OnReceivedMessage = HandleEvent");
                         EventReceiver.OnReceivedMessage+=HandleEvent;
                     }
-                    catch
+                    catch(Exception e)
                     {
+                        Log("ERROR: Creating event receiver failed: "+e.Message);
                         EventReceiver=null;
                     }
                 }
@@ -758,6 +761,7 @@ namespace Fendania.CSP_Library
                 {
                     semaphore.Release();
                 }
+                semaphore.Dispose();
             }
             return !AcquireSuccess;
         }

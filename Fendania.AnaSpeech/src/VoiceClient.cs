@@ -275,7 +275,7 @@ namespace Fendania.AnaSpeech
 				_Connected = true;
 				// When a server path is known and differs from the one given to the CSP client,
 				// the server is launched with this client's GUID as its argument and readiness
-				// waits for its message 14593030; otherwise the server counts as ready now.
+				// waits for its VP_ServerReady message; otherwise the server counts as ready now.
 				if (ServerFullPath != "" && ServerFullPath != Client.ServerFullPath)
 				{
 					Log("Starting VoicePanel from " + ServerFullPath);
@@ -300,36 +300,33 @@ namespace Fendania.AnaSpeech
 		/// </summary>
 		private void CSP_ClientReceivedMessage(string GUID, uint Param1, uint Param2, string Param3)
 		{
-			string _RetXML;
-
 			switch (Param1)
 			{
-				case 14593025:
+				case VoiceCommon.VP_QueryInfo:
 				{
 					ProcessInfo(Param3);
 					break;
 				}
-				case 14593030:
+				case VoiceCommon.VP_ServerReady:
 				{
 					VoicePanelReady();
 					break;
 				}
-				case 14593027:
+				case VoiceCommon.VP_StatusChange:
 				{
 					SetStatus((int)Param2);
 					break;
 				}
-				case 14593028:
+				case VoiceCommon.VP_PositionChange:
 				{
 					SetPosition(Param2);
 					break;
 				}
 					// In the case of a say request we need to check if everything went OK.
-				case 14593026:
+				case VoiceCommon.VP_Command:
 				{
-					_RetXML = Param3;
 					// A failed result for a say request turns the status to error (2).
-					if (!VoiceXML.getVPResult(_RetXML))
+					if (!VoiceXML.getVPResult(Param3))
 					{
 						SetStatus(2);
 					}
@@ -384,7 +381,7 @@ namespace Fendania.AnaSpeech
 		/// </summary>
 		public void CreateRandomGUID()
 		{
-			// An empty GUID is assigned; the method's summary calls this a new random GUID.
+			// An empty string makes the CSP client pick a new random GUID.
 			Client.GUID = "";
 		}
 
@@ -517,7 +514,7 @@ namespace Fendania.AnaSpeech
 		{
 			PrepareClient();
 			Log("Queryvoices");
-			Client.MessageToServer(14593025u, 0, "");
+			Client.MessageToServer(VoiceCommon.VP_QueryInfo, 0, "");
 		}
 
 		/// <summary>
@@ -526,7 +523,7 @@ namespace Fendania.AnaSpeech
 		public void TerminateVoicePanel()
 		{
 			PrepareClient();
-			Client.MessageToServer(14593029u, 0, "");
+			Client.MessageToServer(VoiceCommon.VP_Terminate, 0, "");
 		}
 
 		/// <summary>
@@ -551,18 +548,18 @@ namespace Fendania.AnaSpeech
 			{
 				// The status turns to talking before the request is sent, so pitch, speed and
 				// volume changes made right after this call are forwarded to the server.
-				SetStatus(1);
+				SetStatus(VoiceCommon.VP_STATUS_PLAY);
 				if (PlayInQueue)
 				{
-					Params.Command = "say_queue";
+					Params.Command = VoiceCommon.VP_Cmd_Say_Queue;
 				}
 				else
 				{
-					Params.Command = "say";
+					Params.Command = VoiceCommon.VP_Cmd_Say;
 				}
 				Params.Text = Text;
 				PrepareClient();
-				Client.MessageToServer(14593026u, 0, Params.AsXML);
+				Client.MessageToServer(VoiceCommon.VP_Command, 0, Params.AsXML);
 			}
 		}
 
@@ -589,12 +586,12 @@ namespace Fendania.AnaSpeech
 		public void Stop()
 		{
 			Log("Stop");
-			Params.Command = "stop";
+			Params.Command = VoiceCommon.VP_Cmd_Stop;
 			// ResetPrev makes no difference here, because SetStatus always records the current
 			// status as the previous one.
-			SetStatus(0, true);
+			SetStatus(VoiceCommon.VP_STATUS_STOP, true);
 			PrepareClient();
-			Client.MessageToServer(14593026u, 0, Params.AsXML);
+			Client.MessageToServer(VoiceCommon.VP_Command, 0, Params.AsXML);
 		}
 
 		/// <summary>
@@ -1229,7 +1226,7 @@ namespace Fendania.AnaSpeech
 		/// </summary>
 		public bool IsTalking()
 		{
-			return (_Status == 1);
+			return (_Status == VoiceCommon.VP_STATUS_PLAY);
 		}
 
 		/// <summary>
@@ -1346,7 +1343,7 @@ namespace Fendania.AnaSpeech
 		void CreateWave_private(string FileName, string Text)
 		{
 			StopSync();
-			SetStatus(1);
+			SetStatus(VoiceCommon.VP_STATUS_PLAY);
 			SelectWaveOutput(FileName);
 
 			ProgressPhase = VC_ProgressPhase.CreateWav;
@@ -1549,11 +1546,11 @@ namespace Fendania.AnaSpeech
 			Params.Pitch = Pitch;
 			// Only during talking (status 1) is the change sent to the server; otherwise it is
 			// just stored for the next request. The same holds for SetSpeed and SetVolume.
-			if (Status == 1)
+			if (Status == VoiceCommon.VP_STATUS_PLAY)
 			{
-				Params.Command = "pitch";
+				Params.Command = VoiceCommon.VP_Cmd_Pitch;
 				PrepareClient();
-				Client.MessageToServer(14593026u, 0, Params.AsXML);
+				Client.MessageToServer(VoiceCommon.VP_Command, 0, Params.AsXML);
 			}
 		}
 
@@ -1564,11 +1561,11 @@ namespace Fendania.AnaSpeech
 		public void SetSpeed(int Speed)
 		{
 			Params.Speed = Speed;
-			if (Status == 1)
+			if (Status == VoiceCommon.VP_STATUS_PLAY)
 			{
-				Params.Command = "speed";
+				Params.Command = VoiceCommon.VP_Cmd_Speed;
 				PrepareClient();
-				Client.MessageToServer(14593026u, 0, Params.AsXML);
+				Client.MessageToServer(VoiceCommon.VP_Command, 0, Params.AsXML);
 			}
 		}
 
@@ -1579,11 +1576,11 @@ namespace Fendania.AnaSpeech
 		public void SetVolume(int Volume)
 		{
 			Params.Volume = Volume;
-			if (Status == 1)
+			if (Status == VoiceCommon.VP_STATUS_PLAY)
 			{
-				Params.Command = "volume";
+				Params.Command = VoiceCommon.VP_Cmd_Volume;
 				PrepareClient();
-				Client.MessageToServer(14593026u, 0, Params.AsXML);
+				Client.MessageToServer(VoiceCommon.VP_Command, 0, Params.AsXML);
 			}
 		}
 
@@ -1664,7 +1661,7 @@ namespace Fendania.AnaSpeech
 		/// </summary>
 		public string GetEmotionPrefix()
 		{
-			return "@(EMOT)@=";
+			return VoiceCommon.UniversalEmotionPrefix;
 		}
 
 		/// <summary>

@@ -1,6 +1,5 @@
 using System;
 using Fendania.CommonUtils;
-using Fendania.AnaSpeech;
 
 namespace Fendania.AnaSpeech
 {
@@ -115,7 +114,7 @@ namespace Fendania.AnaSpeech
 			{
 				// Out-of-range values are passed through Normalize with MIN_PITCH and MAX_PITCH as
 				// bounds.
-				_Pitch = Fendania.CommonUtils.Common.Normalize(value, MIN_PITCH, MAX_PITCH);
+				_Pitch = Common.Normalize(value, MIN_PITCH, MAX_PITCH);
 			}
 		}
 
@@ -128,7 +127,7 @@ namespace Fendania.AnaSpeech
 
 			set
 			{
-				_Speed = Fendania.CommonUtils.Common.Normalize(value, MIN_SPEED, MAX_SPEED);
+				_Speed = Common.Normalize(value, MIN_SPEED, MAX_SPEED);
 			}
 		}
 
@@ -141,7 +140,7 @@ namespace Fendania.AnaSpeech
 
 			set
 			{
-				_Volume = Fendania.CommonUtils.Common.Normalize(value, MIN_VOLUME, MAX_VOLUME);
+				_Volume = Common.Normalize(value, MIN_VOLUME, MAX_VOLUME);
 			}
 		}
 

@@ -70,13 +70,13 @@ namespace Fendania.AnaSpeech
             return result;
         }
 
-        public static string getLanguageNameInLocale(XmlDocument doc, string Lang, string Country, string InWhichLang, string InWichCountry)
+        public static string getLanguageNameInLocale(XmlDocument doc, string Lang, string Country, string InWhichLang, string InWhichCountry)
         {
             if (doc != null)
             {
                 XmlNode country = GetCountryNode(doc, Lang, Country);
                 if (country != null)
-                    return VoiceXML.getLanguageDescription(country, InWhichLang, InWichCountry);
+                    return VoiceXML.getLanguageDescription(country, InWhichLang, InWhichCountry);
             }
 
             return "";
@@ -224,7 +224,7 @@ namespace Fendania.AnaSpeech
 
             // Only the say commands carry output, scan, language, voice and text; pitch, speed and
             // volume are each also sent on their own command.
-            bool bSay = (command == "say") || (command == "say_queue");
+            bool bSay = (command == VoiceCommon.VP_Cmd_Say) || (command == VoiceCommon.VP_Cmd_Say_Queue);
 
             if (bSay)
             {
@@ -233,14 +233,14 @@ namespace Fendania.AnaSpeech
                 XMLUtils.addTextNode(doc, request, "language", language);
             }
 
-            if (bSay || (command == "pitch"))
-                XMLUtils.addTextNode(doc, request, "pitch", Common.Normalize(pitch, 0, 100).ToString());
+            if (bSay || (command == VoiceCommon.VP_Cmd_Pitch))
+                XMLUtils.addTextNode(doc, request, "pitch", Common.Normalize(pitch, VoiceParams.MIN_PITCH, VoiceParams.MAX_PITCH).ToString());
 
-            if (bSay || (command == "speed"))
-                XMLUtils.addTextNode(doc, request, "speed", Common.Normalize(speed, 0, 100).ToString());
+            if (bSay || (command == VoiceCommon.VP_Cmd_Speed))
+                XMLUtils.addTextNode(doc, request, "speed", Common.Normalize(speed, VoiceParams.MIN_SPEED, VoiceParams.MAX_SPEED).ToString());
 
-            if (bSay || (command == "volume"))
-                XMLUtils.addTextNode(doc, request, "volume", Common.Normalize(volume, 0, 100).ToString());
+            if (bSay || (command == VoiceCommon.VP_Cmd_Volume))
+                XMLUtils.addTextNode(doc, request, "volume", Common.Normalize(volume, VoiceParams.MIN_VOLUME, VoiceParams.MAX_VOLUME).ToString());
 
             if (bSay)
             {

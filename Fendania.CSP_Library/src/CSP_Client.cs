@@ -188,7 +188,7 @@ namespace Fendania.CSP_Library
 								}
 								catch
 								{
-									log.Error("ventReceiver.SenderList.GetSenderSafe FAILED");
+									log.Error("EventReceiver.SenderList.GetSenderSafe FAILED");
 									EventSender = null;
 								}
 							}

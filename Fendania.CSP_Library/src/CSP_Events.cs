@@ -499,9 +499,8 @@ namespace Fendania.CSP_Library
                         S = "";
                     }
                     log.Debug("Send feedback");
-                    Guid TempGUID = new Guid();
                     log.Debug("Create sender");
-                    CSP_EventSender NewSender = new CSP_EventSender(Msg.Receiver, TempGUID);
+                    CSP_EventSender NewSender = new CSP_EventSender(Msg.Receiver, Guid.Empty);
                     log.Debug("Set feedback");
                     Msg.Feedback = true;
                     log.Debug("PostRawMessage feedback");
